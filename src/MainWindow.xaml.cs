@@ -50,6 +50,26 @@ namespace ToyPlayer
         }
 
         private bool _isDraggingMainSlider;
+        private bool _isCleanedUp;
+
+        /// <summary>
+        /// 終了時にCSV再生を止め、切断してデバイスを停止 / The close waits for CleanupAsync, so no toy
+        /// keeps running after the window is gone.
+        /// </summary>
+        private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            if (_isCleanedUp) return;
+            e.Cancel = true;
+            try
+            {
+                await _viewModel.CleanupAsync();
+            }
+            finally
+            {
+                _isCleanedUp = true;
+                Close();
+            }
+        }
 
         private void ViewModel_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
