@@ -88,10 +88,11 @@ public class DeviceSlot : INotifyPropertyChanged
         get => _isTesting;
         set
         {
-            // CanTest depends on this flag but is not raised here, so a binding to CanTest keeps
-            // its old value until Device changes.
+            // CanTest depends on this flag, so it is raised too: test buttons bound to CanTest
+            // stay disabled while a test runs.
             _isTesting = value;
             OnPropertyChanged();
+            OnPropertyChanged(nameof(CanTest));
         }
     }
 
