@@ -117,8 +117,10 @@ namespace ToyPlayer.Services
             await StopPlayback();
 
             // Check if we have cached data for this song
-            _csvData.Clear();
-            _csvFormats.Clear();
+            // New dictionaries rather than Clear(): the ones in use may be the previous song's
+            // cache, which a reload below would otherwise empty and overwrite.
+            _csvData = new Dictionary<int, List<CsvCommand>>();
+            _csvFormats = new Dictionary<int, CsvFormatType>();
             _lastLinearPosition.Clear();
 
             // The cache is reused only if its stored paths match and no file was written after the
@@ -130,7 +132,7 @@ namespace ToyPlayer.Services
                 // Use cached data
                 _csvData = song.CsvCacheData.Data;
                 // The cached dictionaries are used directly, not copied, so this engine and the
-                // cache share them until the next reload.
+                // cache share them until the next StartPlayback.
                 _csvFormats = song.CsvCacheData.Formats;
             }
             else
@@ -205,8 +207,7 @@ namespace ToyPlayer.Services
         
         /// <summary>
         /// Builds a cache without an engine instance, returning null when no slot produced
-        /// commands. This version parses funscript JSON, while the instance loader treats every
-        /// format as CSV.
+        /// commands. Funscript slots are parsed as JSON here and in the instance loader alike.
         /// </summary>
         public static CsvCache PreloadCsvData(
             string csvPath1, CsvFormatType format1,
@@ -381,6 +382,13 @@ namespace ToyPlayer.Services
 
             if (!File.Exists(csvPath))
             {
+                return;
+            }
+
+            // funscript は JSON なので静的ローダーで解析 / A funscript is JSON: parsed as PreloadCsvData does.
+            if (format == CsvFormatType.Funscript)
+            {
+                LoadCsvDataStatic(slotIndex, csvPath, format, _csvData, _csvFormats);
                 return;
             }
 
