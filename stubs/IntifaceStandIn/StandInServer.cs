@@ -57,11 +57,13 @@ public sealed class StandInServer : IDisposable
     /// <summary>
     /// 0: two-channel vibrator, 1: two-rotor rotator, 2: stroker, 3: two-channel oscillator.
     /// </summary>
-    private static JsonArray Devices() => new(
+    private static JsonObject[] Devices() => new[]
+    {
         Device(0, "Stand-in Vibrator (2ch)", "ScalarCmd", 2, 20, "Vibrate"),
         Device(1, "Stand-in Rotator (2 rotors)", "RotateCmd", 2, 20, null),
         Device(2, "Stand-in Stroker", "LinearCmd", 1, 100, null),
-        Device(3, "Stand-in Oscillator (2ch)", "ScalarCmd", 2, 20, "Oscillate"));
+        Device(3, "Stand-in Oscillator (2ch)", "ScalarCmd", 2, 20, "Oscillate")
+    };
 
     private static JsonObject Device(uint index, string name, string command, int actuators, int steps, string? actuatorType)
     {
@@ -146,7 +148,7 @@ public sealed class StandInServer : IDisposable
                             });
                             break;
                         case "RequestDeviceList":
-                            reply = Message("DeviceList", new JsonObject { ["Id"] = id, ["Devices"] = scanned ? Devices() : new JsonArray() });
+                            reply = Message("DeviceList", new JsonObject { ["Id"] = id, ["Devices"] = new JsonArray(scanned ? Devices() : Array.Empty<JsonObject>()) });
                             break;
                         case "StartScanning":
                             scanStarted = !scanned;
@@ -175,9 +177,8 @@ public sealed class StandInServer : IDisposable
                     {
                         foreach (var device in Devices())
                         {
-                            var added = device!.AsObject();
-                            added.Insert(0, "Id", 0);
-                            await Send(socket, Message("DeviceAdded", added));
+                            device.Insert(0, "Id", 0);
+                            await Send(socket, Message("DeviceAdded", device));
                         }
                     }
                 }
@@ -198,7 +199,7 @@ public sealed class StandInServer : IDisposable
     {
         if (name == "StopAllDevices") return null;
         var index = body["DeviceIndex"]?.GetValue<uint>() ?? uint.MaxValue;
-        var device = Devices().FirstOrDefault(d => d!["DeviceIndex"]!.GetValue<uint>() == index);
+        var device = Devices().FirstOrDefault(d => d["DeviceIndex"]!.GetValue<uint>() == index);
         if (device == null) return $"Unknown device {index}";
         if (name == "StopDeviceCmd") return null;
 

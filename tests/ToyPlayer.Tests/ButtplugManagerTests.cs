@@ -1,0 +1,51 @@
+using Xunit;
+using static ToyPlayer.Tests.StandInHarness;
+
+namespace ToyPlayer.Tests;
+
+public class ButtplugManagerTests
+{
+    [Fact]
+    public async Task ConnectAsync_ReportsSuccessAndFailure()
+    {
+        await using var harness = await StartAsync(connectManager: false);
+        Assert.True(await harness.Manager.ConnectAsync($"ws://localhost:{harness.Port}"));
+        Assert.True(harness.Manager.IsConnected);
+        Assert.Equal("接続成功", harness.Manager.StatusMessage);
+
+        var nobody = new Services.ButtplugManager();
+        Assert.False(await nobody.ConnectAsync($"ws://localhost:{FreePort()}"));
+        Assert.False(nobody.IsConnected);
+        Assert.StartsWith("接続失敗", nobody.StatusMessage);
+    }
+
+    [Fact]
+    public async Task DisconnectAsync_ClearsSlotsAndConnection()
+    {
+        await using var harness = await StartAsync();
+        await harness.AssignAsync(0, Vibrator);
+        await harness.AssignAsync(3, Rotator);
+
+        await harness.Manager.DisconnectAsync();
+
+        Assert.All(harness.Manager.DeviceSlots, slot => Assert.Null(slot.Device));
+        Assert.False(harness.Manager.IsConnected);
+    }
+
+    [Fact]
+    public async Task TestDevice_ReversedChannel_DrivesTheOtherActuatorThenStops()
+    {
+        await using var harness = await StartAsync();
+        await harness.AssignAsync(0, Vibrator);
+        harness.Manager.DeviceSlots[0].IsChannelReversed = true;
+
+        await harness.Manager.TestDevice(0, 0);
+
+        var scalars = (await harness.Received("ScalarCmd", 1)).Single()["Scalars"]!.AsArray();
+        Assert.Equal(2, scalars.Count);
+        Assert.Equal(0.0, scalars.Single(s => (int)s!["Index"]! == 0)!["Scalar"]!.GetValue<double>());
+        Assert.Equal(0.5, scalars.Single(s => (int)s!["Index"]! == 1)!["Scalar"]!.GetValue<double>());
+        Assert.Equal(Vibrator, (await harness.Received("StopDeviceCmd", 1)).Single()["DeviceIndex"]!.GetValue<uint>());
+        Assert.False(harness.Manager.DeviceSlots[0].IsTesting);
+    }
+}
