@@ -8,17 +8,7 @@ namespace Buttplug.Client;
 /// <summary>
 /// One actuator of a device: its Index in the device's command and its number of steps.
 /// </summary>
-public class ActuatorAttributes
-{
-    public ActuatorAttributes(uint index, uint stepCount)
-    {
-        Index = index;
-        StepCount = stepCount;
-    }
-
-    public uint Index { get; }
-    public uint StepCount { get; }
-}
+public record ActuatorAttributes(uint Index, uint StepCount);
 
 public class ButtplugClientDevice
 {

@@ -17,19 +17,7 @@ public static class ScalarCmd
     /// <summary>
     /// One actuator's value (0.0-1.0) in a ScalarCmd.
     /// </summary>
-    public class ScalarSubcommand
-    {
-        public ScalarSubcommand(uint index, double scalar, ActuatorType actuatorType)
-        {
-            Index = index;
-            Scalar = scalar;
-            ActuatorType = actuatorType;
-        }
-
-        public uint Index { get; }
-        public double Scalar { get; }
-        public ActuatorType ActuatorType { get; }
-    }
+    public record ScalarSubcommand(uint Index, double Scalar, ActuatorType ActuatorType);
 }
 
 public static class RotateCmd
@@ -37,17 +25,7 @@ public static class RotateCmd
     /// <summary>
     /// One rotor's speed (0.0-1.0) and direction; its place in the list is the rotor's index.
     /// </summary>
-    public class RotateCommand
-    {
-        public RotateCommand(double speed, bool clockwise)
-        {
-            Speed = speed;
-            Clockwise = clockwise;
-        }
-
-        public double Speed { get; }
-        public bool Clockwise { get; }
-    }
+    public record RotateCommand(double Speed, bool Clockwise);
 }
 
 public static class LinearCmd
@@ -56,15 +34,5 @@ public static class LinearCmd
     /// One linear axis' target position (0.0-1.0) and travel time in ms; its place in the list
     /// is the axis' index.
     /// </summary>
-    public class VectorCommand
-    {
-        public VectorCommand(double position, uint duration)
-        {
-            Position = position;
-            Duration = duration;
-        }
-
-        public double Position { get; }
-        public uint Duration { get; }
-    }
+    public record VectorCommand(double Position, uint Duration);
 }
