@@ -37,15 +37,22 @@ public class ButtplugManagerTests
     {
         await using var harness = await StartAsync();
         await harness.AssignAsync(0, Vibrator);
-        harness.Manager.DeviceSlots[0].IsChannelReversed = true;
+        var slot = harness.Manager.DeviceSlots[0];
+        slot.IsChannelReversed = true;
+        var raised = new List<string?>();
+        slot.PropertyChanged += (s, e) => raised.Add(e.PropertyName);
 
-        await harness.Manager.TestDevice(0, 0);
+        var test = harness.Manager.TestDevice(0, 0);
+        // The test buttons are bound to CanTest: it must turn off, and say so, while a test runs.
+        Assert.False(slot.CanTest);
+        Assert.Contains(nameof(slot.CanTest), raised);
+        await test;
 
         var scalars = (await harness.Received("ScalarCmd", 1)).Single()["Scalars"]!.AsArray();
         Assert.Equal(2, scalars.Count);
         Assert.Equal(0.0, scalars.Single(s => (int)s!["Index"]! == 0)!["Scalar"]!.GetValue<double>());
         Assert.Equal(0.5, scalars.Single(s => (int)s!["Index"]! == 1)!["Scalar"]!.GetValue<double>());
         Assert.Equal(Vibrator, (await harness.Received("StopDeviceCmd", 1)).Single()["DeviceIndex"]!.GetValue<uint>());
-        Assert.False(harness.Manager.DeviceSlots[0].IsTesting);
+        Assert.True(slot.CanTest);
     }
 }
