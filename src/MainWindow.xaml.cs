@@ -53,8 +53,7 @@ namespace ToyPlayer
         private bool _isCleanedUp;
 
         /// <summary>
-        /// 終了時にCSV再生を止め、切断してデバイスを停止 / The close waits for CleanupAsync, so no toy
-        /// keeps running after the window is gone.
+        /// The close waits for CleanupAsync, so no toy keeps running after the window is gone.
         /// </summary>
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
@@ -67,7 +66,8 @@ namespace ToyPlayer
             finally
             {
                 _isCleanedUp = true;
-                Close();
+                // Closing の処理中は閉じられないため、イベントの後で閉じる
+                _ = Dispatcher.BeginInvoke(new Action(Close));
             }
         }
 
