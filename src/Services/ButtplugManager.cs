@@ -261,7 +261,7 @@ public class ButtplugManager : INotifyPropertyChanged
         AvailableDevices = new ObservableCollection<ButtplugClientDevice>();
         AvailableDevicesWithEmpty = new ObservableCollection<DeviceWrapper>();
         // Index 0 always holds the empty wrapper; UpdateAvailableDevicesWithEmpty keeps it and
-        // rebuilds everything after it.
+        // each remaining device's wrapper, so a picker's selection survives a change.
         AvailableDevicesWithEmpty.Add(new DeviceWrapper { Device = null });
 
         // AvailableDevicesの変更を監視して、AvailableDevicesWithEmptyを自動更新
@@ -330,8 +330,7 @@ public class ButtplugManager : INotifyPropertyChanged
             _client = null;
         }
 
-        // Clearing fires CollectionChanged, which rebuilds the wrapper list down to the empty item
-        // alone.
+        // Clearing fires CollectionChanged, which removes every wrapper but the empty item.
         AvailableDevices.Clear();
         foreach (var slot in DeviceSlots)
         {
@@ -402,16 +401,20 @@ public class ButtplugManager : INotifyPropertyChanged
     /// </summary>
     private void UpdateAvailableDevicesWithEmpty()
     {
-        // 空の項目以外をクリア
-        while (AvailableDevicesWithEmpty.Count > 1)
+        // いなくなったデバイスのみ削除
+        foreach (var wrapper in AvailableDevicesWithEmpty.Skip(1)
+                     .Where(w => !AvailableDevices.Contains(w.Device)).ToList())
         {
-            AvailableDevicesWithEmpty.RemoveAt(1);
+            AvailableDevicesWithEmpty.Remove(wrapper);
         }
 
-        // 実際のデバイスを追加
+        // 新しいデバイスを追加
         foreach (var device in AvailableDevices)
         {
-            AvailableDevicesWithEmpty.Add(new DeviceWrapper { Device = device });
+            if (!AvailableDevicesWithEmpty.Any(w => w.Device == device))
+            {
+                AvailableDevicesWithEmpty.Add(new DeviceWrapper { Device = device });
+            }
         }
     }
 

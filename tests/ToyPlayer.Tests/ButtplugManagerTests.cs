@@ -33,6 +33,26 @@ public class ButtplugManagerTests
     }
 
     [Fact]
+    public async Task AvailableDevicesWithEmpty_KeepsWrappersOfRemainingToys()
+    {
+        await using var harness = await StartAsync();
+        var manager = harness.Manager;
+        var rotator = await harness.AssignAsync(0, Rotator);
+        var vibrator = await harness.AssignAsync(0, Vibrator);
+        manager.AvailableDevices.Add(vibrator);
+        var chosen = manager.AvailableDevicesWithEmpty[1];
+
+        // A picker whose chosen wrapper leaves its items writes null into its slot.
+        manager.AvailableDevices.Add(rotator);
+        Assert.Same(chosen, manager.AvailableDevicesWithEmpty[1]);
+        Assert.Same(rotator, manager.AvailableDevicesWithEmpty[2].Device);
+
+        manager.AvailableDevices.Remove(rotator);
+        Assert.Equal(new[] { null, vibrator }, manager.AvailableDevicesWithEmpty.Select(w => w.Device));
+        Assert.Same(chosen, manager.AvailableDevicesWithEmpty[1]);
+    }
+
+    [Fact]
     public async Task TestDevice_ReversedChannel_DrivesTheOtherActuatorThenStops()
     {
         await using var harness = await StartAsync();
