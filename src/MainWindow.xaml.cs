@@ -97,6 +97,8 @@ namespace ToyPlayer
                                  vm.Player.Stop();
                                  vm.Player.Source = null;
                              }
+                             // メインのCSV再生も止める（デバイスは動画ウィンドウ側で駆動）
+                             _ = vm.StopCsvPlaybackAsync();
                              vm.CurrentPosition = 0;
                              vm.MaxPosition = 0;
 
@@ -126,6 +128,7 @@ namespace ToyPlayer
                               vm.Player.Stop();
                               vm.Player.Source = null;
                           }
+                          _ = vm.StopCsvPlaybackAsync();
                           vm.CurrentPosition = 0;
                           vm.MaxPosition = 0;
                           OpenOrUpdateVideoPlayerWindow(vm, vm.CurrentSong);

@@ -1144,6 +1144,11 @@ namespace ToyPlayer.ViewModels
         }
 
         /// <summary>
+        /// 動画ウィンドウに再生を渡すときにメインのCSV再生を停止
+        /// </summary>
+        public Task StopCsvPlaybackAsync() => _csvPlaybackEngine.StopPlayback();
+
+        /// <summary>
         /// Writes both albums and playlists on every call, whichever one changed.
         /// </summary>
         public void SaveData()
