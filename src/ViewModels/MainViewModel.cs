@@ -811,6 +811,14 @@ namespace ToyPlayer.ViewModels
         private void CloseAlbumEditPanel()
         {
             IsAlbumEditPanelOpen = false;
+            // 曲のアルバム名を編集後のタイトルに合わせる
+            if (EditingAlbum != null)
+            {
+                foreach (var song in EditingAlbum.Songs)
+                {
+                    song.AlbumTitle = EditingAlbum.Title;
+                }
+            }
             SaveData();
             
             // 編集パネル閉じた後に実行済みソートモードを再適用
