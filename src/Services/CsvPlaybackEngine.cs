@@ -385,7 +385,7 @@ namespace ToyPlayer.Services
                 return;
             }
 
-            // funscript は JSON なので静的ローダーで解析 / A funscript is JSON: parsed as PreloadCsvData does.
+            // A funscript is JSON: parsed as PreloadCsvData does.
             if (format == CsvFormatType.Funscript)
             {
                 LoadCsvDataStatic(slotIndex, csvPath, format, _csvData, _csvFormats);

@@ -9,7 +9,7 @@ using System.Text.Json.Nodes;
 namespace Buttplug.Client;
 
 /// <summary>
-/// 接続先（Intiface Central など）のアドレス / Where the server listens, e.g. ws://localhost:12345.
+/// Where the server listens, e.g. ws://localhost:12345.
 /// </summary>
 public class ButtplugWebsocketConnector
 {
@@ -60,7 +60,7 @@ public class ButtplugClient
     public event EventHandler<DeviceAddedEventArgs>? DeviceAdded;
     public event EventHandler<DeviceRemovedEventArgs>? DeviceRemoved;
     /// <summary>
-    /// サーバー側が接続を閉じた / The server closed the connection; not raised by DisconnectAsync.
+    /// The server closed the connection; not raised by DisconnectAsync.
     /// </summary>
     public event EventHandler<EventArgs>? ServerDisconnect;
 

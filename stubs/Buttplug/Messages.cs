@@ -3,7 +3,7 @@
 namespace Buttplug.Core.Messages;
 
 /// <summary>
-/// ScalarCmd のアクチュエーター種別 / Actuator kind named in a ScalarCmd.
+/// Actuator kind named in a ScalarCmd.
 /// </summary>
 public enum ActuatorType
 {

@@ -17,8 +17,8 @@ public class VideoView : HwndHost
     private MediaPlayer? _mediaPlayer;
 
     /// <summary>
-    /// 映像を描く再生器 / The player that draws into this view: setting it sets the player's Hwnd,
-    /// and null detaches the player that was set.
+    /// The player that draws into this view: setting it sets the player's Hwnd, and null
+    /// detaches the player that was set.
     /// </summary>
     public MediaPlayer? MediaPlayer
     {

@@ -90,11 +90,13 @@ public class CsvPlaybackTests : IDisposable
     {
         await using var harness = await StartAsync();
         await harness.AssignAsync(3, Vibrator);
-        var song = new Song { CsvPath4 = Script("rotor.csv", "0.5,250\n"), CsvFormat4 = CsvFormatType.TimeRotor };
+        var song = new Song { CsvPath4 = Script("rotor.csv", "2,250\n"), CsvFormat4 = CsvFormatType.TimeRotor };
         var engine = new CsvPlaybackEngine(harness.Manager);
 
         await engine.StartPlayback(song);
+        var clock = Stopwatch.StartNew();
         var scalars = (await harness.Received("ScalarCmd", 1))[0]["Scalars"]!.AsArray();
+        Assert.True(clock.Elapsed.TotalSeconds >= 1.9, $"sent after {clock.Elapsed.TotalSeconds} s");
         await engine.StopPlayback();
 
         Assert.Equal(2, scalars.Count);

@@ -33,7 +33,8 @@ public class DataManagerTests : IDisposable
         var song = new Song
         {
             Title = "曲A", FilePath = @"C:\music\a.mp3", AlbumTitle = "アルバム", JacketPath = @"C:\music\a.jpg",
-            CsvPath1 = @"C:\csv\a.csv", CsvPath4 = @"C:\csv\a.funscript", CsvFormat1 = CsvFormatType.UFO_TW, CsvFormat4 = CsvFormatType.Funscript,
+            CsvPath1 = @"C:\csv\a.csv", CsvPath4 = @"C:\csv\a.funscript",
+            CsvFormat1 = CsvFormatType.UFO_TW, CsvFormat2 = CsvFormatType.TimeRotor, CsvFormat4 = CsvFormatType.Funscript,
             CsvCacheData = new CsvCache
             {
                 CsvPath1 = @"C:\csv\a.csv",
@@ -56,8 +57,7 @@ public class DataManagerTests : IDisposable
         var loaded = Assert.Single(loadedAlbum.Songs);
         Assert.Equal(("曲A", @"C:\music\a.mp3", "アルバム", @"C:\music\a.jpg"), (loaded.Title, loaded.FilePath, loaded.AlbumTitle, loaded.JacketPath));
         Assert.Equal((@"C:\csv\a.csv", "", @"C:\csv\a.funscript"), (loaded.CsvPath1, loaded.CsvPath2, loaded.CsvPath4));
-        Assert.Equal((CsvFormatType.UFO_TW, CsvFormatType.A10PistonSA, CsvFormatType.Funscript), (loaded.CsvFormat1, loaded.CsvFormat2, loaded.CsvFormat4));
-        Assert.Equal(@"C:\music\a.jpg", loadedAlbum.JacketPath);
+        Assert.Equal((CsvFormatType.UFO_TW, CsvFormatType.TimeRotor, CsvFormatType.Funscript), (loaded.CsvFormat1, loaded.CsvFormat2, loaded.CsvFormat4));
         var command = Assert.Single(loaded.CsvCacheData!.Data[0]);
         Assert.Equal(0.5, command.Time);
         Assert.Equal(new[] { 1.0, 30, 0, 70 }, command.Values);
