@@ -408,7 +408,7 @@ public class ButtplugManager : INotifyPropertyChanged
             AvailableDevicesWithEmpty.Remove(wrapper);
         }
 
-        // 新しいデバイスを追加
+        // 実際のデバイスを追加
         foreach (var device in AvailableDevices)
         {
             if (!AvailableDevicesWithEmpty.Any(w => w.Device == device))
