@@ -16,21 +16,15 @@ namespace ToyPlayer.Models
         
         public static void SaveAlbums(List<Album> albums)
         {
-            // Any serialization or write failure is swallowed, so the caller gets no signal that
-            // the save did not happen.
-            try
+            // A serialization or write failure is thrown to the caller, so a lost save is not
+            // taken for a done one.
+            var options = new JsonSerializerOptions
             {
-                var options = new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                };
-                
-                var json = JsonSerializer.Serialize(albums, options);
-                File.WriteAllText(AlbumsFilePath, json);
-            }
-            catch (Exception)
-            {
-            }
+                WriteIndented = true
+            };
+            
+            var json = JsonSerializer.Serialize(albums, options);
+            File.WriteAllText(AlbumsFilePath, json);
         }
         
         public static List<Album> LoadAlbums()
@@ -54,30 +48,29 @@ namespace ToyPlayer.Models
                 var albums = JsonSerializer.Deserialize<List<Album>>(json) ?? new List<Album>();
                 return albums;
             }
-            catch (Exception)
+            catch (JsonException)
             {
                 // Delete corrupted file
                 try { File.Delete(AlbumsFilePath); } catch { }
+                return new List<Album>();
+            }
+            catch (Exception)
+            {
+                // 読めないだけのファイルは削除しない
                 return new List<Album>();
             }
         }
 
         public static void SavePlaylists(List<Playlist> playlists)
         {
-            try
+            var options = new JsonSerializerOptions
             {
-                var options = new JsonSerializerOptions
-                {
-                    WriteIndented = true
-                };
-                
-                var json = JsonSerializer.Serialize(playlists, options);
-                // Overwrites the whole file on each call.
-                File.WriteAllText(PlaylistsFilePath, json);
-            }
-            catch (Exception)
-            {
-            }
+                WriteIndented = true
+            };
+            
+            var json = JsonSerializer.Serialize(playlists, options);
+            // Overwrites the whole file on each call.
+            File.WriteAllText(PlaylistsFilePath, json);
         }
 
         public static List<Playlist> LoadPlaylists()
@@ -99,10 +92,15 @@ namespace ToyPlayer.Models
                 var playlists = JsonSerializer.Deserialize<List<Playlist>>(json) ?? new List<Playlist>();
                 return playlists;
             }
-            catch (Exception)
+            catch (JsonException)
             {
                 // Delete corrupted file
                 try { File.Delete(PlaylistsFilePath); } catch { }
+                return new List<Playlist>();
+            }
+            catch (Exception)
+            {
+                // 読めないだけのファイルは削除しない
                 return new List<Playlist>();
             }
         }

@@ -76,4 +76,24 @@ public class DataManagerTests : IDisposable
         Assert.Empty(DataManager.LoadAlbums());
         Assert.False(File.Exists("albums.json"));
     }
+
+    [Fact]
+    public void LockedFiles_SaveThrowsAndLoadKeepsTheFiles()
+    {
+        DataManager.SaveAlbums(new List<Album> { new() { Title = "アルバム" } });
+        DataManager.SavePlaylists(new List<Playlist> { new() { Title = "お気に入り" } });
+
+        // As another program holding the files open.
+        using (new FileStream("albums.json", FileMode.Open, FileAccess.Read, FileShare.None))
+        using (new FileStream("playlists.json", FileMode.Open, FileAccess.Read, FileShare.None))
+        {
+            Assert.ThrowsAny<IOException>(() => DataManager.SaveAlbums(new List<Album>()));
+            Assert.ThrowsAny<IOException>(() => DataManager.SavePlaylists(new List<Playlist>()));
+            Assert.Empty(DataManager.LoadAlbums());
+            Assert.Empty(DataManager.LoadPlaylists());
+        }
+
+        Assert.Equal("アルバム", Assert.Single(DataManager.LoadAlbums()).Title);
+        Assert.Equal("お気に入り", Assert.Single(DataManager.LoadPlaylists()).Title);
+    }
 }
