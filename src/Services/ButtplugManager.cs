@@ -659,7 +659,15 @@ public class ButtplugManager : INotifyPropertyChanged
 
             if (subcommands.Count > 0)
             {
-                await device.ScalarAsync(subcommands);
+                // 回転のみのデバイスはScalarCmdを受け付けないためRotateCmdで送る
+                if (actType == ActuatorType.Rotate)
+                {
+                    await device.RotateAsync(subcommands.Select(c => new RotateCmd.RotateCommand(c.Scalar, true)).ToList());
+                }
+                else
+                {
+                    await device.ScalarAsync(subcommands);
+                }
             }
         }
         catch (Exception ex)

@@ -75,4 +75,17 @@ public class ButtplugManagerTests
         Assert.Equal(Vibrator, (await harness.Received("StopDeviceCmd", 1)).Single()["DeviceIndex"]!.GetValue<uint>());
         Assert.True(slot.CanTest);
     }
+
+    [Fact]
+    public async Task ControlDevice_OnRotator_TurnsTheRotorsWithRotateCmd()
+    {
+        await using var harness = await StartAsync();
+        await harness.AssignAsync(1, Rotator);
+
+        await harness.Manager.ControlDevice(1, -1, 0.4);
+
+        var rotations = (await harness.Received("RotateCmd", 1)).Single()["Rotations"]!.AsArray();
+        Assert.Equal(new[] { 0.4, 0.4 }, rotations.Select(r => r!["Speed"]!.GetValue<double>()));
+        Assert.DoesNotContain(harness.Server.Commands, c => c.Name == "ScalarCmd");
+    }
 }
