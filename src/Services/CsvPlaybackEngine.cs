@@ -252,8 +252,10 @@ namespace ToyPlayer.Services
                 if (format == CsvFormatType.Funscript)
                 {
                     var content = File.ReadAllText(csvPath);
-                    // Times are stored in seconds (at / 1000). Values are laid out as [pos, range,
-                    // ms to next action, inverted flag]; the last action gets 0 as its interval.
+                    // Times are stored in seconds (at / 1000). Values are laid out as [next
+                    // action's pos, range, ms to next action, inverted flag], so the toy reaches
+                    // each pos at its action's time; the last action keeps its own pos and gets 0
+                    // as its interval.
                     var funscript = JsonSerializer.Deserialize<FunscriptData>(content);
                     if (funscript?.actions != null)
                     {
@@ -267,15 +269,17 @@ namespace ToyPlayer.Services
                             
                             // Calculate time to the next point
                             double speed = 0;
+                            double pos = action.pos;
                             if (i < funscript.actions.Count - 1)
                             {
                                 var nextAction = funscript.actions[i + 1];
                                 // Example: actions at 1000 ms and 1250 ms give 250 for the first
                                 // one.
                                 speed = nextAction.at - action.at;
+                                pos = nextAction.pos;
                             }
                             
-                            command.Values = new double[] { action.pos, funscript.range, speed, funscript.inverted == true ? 1 : 0 };
+                            command.Values = new double[] { pos, funscript.range, speed, funscript.inverted == true ? 1 : 0 };
                             commands.Add(command);
                         }
                     }

@@ -115,19 +115,22 @@ public class CsvPlaybackTests : IDisposable
         // As every playlist entry is: a copy of the song without its CsvCacheData.
         var song = new Song
         {
-            CsvPath1 = Script("moves.funscript", """{"actions":[{"at":500,"pos":100},{"at":900,"pos":0}]}"""),
+            CsvPath1 = Script("moves.funscript", """{"actions":[{"at":500,"pos":0},{"at":900,"pos":100},{"at":1200,"pos":0}]}"""),
             CsvFormat1 = CsvFormatType.Funscript
         };
         var engine = new CsvPlaybackEngine(harness.Manager);
 
         await engine.StartPlayback(song);
-        var moves = (await harness.Received("LinearCmd", 2)).Select(c => c["Vectors"]![0]).ToList();
+        var moves = (await harness.Received("LinearCmd", 3)).Select(c => c["Vectors"]![0]).ToList();
         await engine.StopPlayback();
 
+        // Each action sets off for the next one's pos, reached at that action's time.
         Assert.Equal(0.95, Number(moves[0], "Position"), 6);
         Assert.Equal(400, Number(moves[0], "Duration"));
         Assert.Equal(0.05, Number(moves[1], "Position"), 6);
-        Assert.Equal(50, Number(moves[1], "Duration"));
+        Assert.Equal(300, Number(moves[1], "Duration"));
+        Assert.Equal(0.05, Number(moves[2], "Position"), 6);
+        Assert.Equal(50, Number(moves[2], "Duration"));
     }
 
     [Fact]
