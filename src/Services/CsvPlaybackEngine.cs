@@ -67,17 +67,15 @@ namespace ToyPlayer.Services
         }
 
         /// <summary>
-        /// Position is in seconds, on the same scale as CsvCommand.Time.
+        /// Position is in seconds, on the same scale as CsvCommand.Time. The playback loop applies
+        /// it on its next tick, so only the loop's thread writes the clock and the indices.
         /// </summary>
         public void Seek(double position)
         {
-            _currentTime = position;
-            // Without this reset the next tick would add the time elapsed before the seek on top
-            // of the new position.
-            _lastUpdateTime = DateTime.Now;
-            
-            // Update command indices
-            UpdateCommandIndices(position);
+            lock (_seekLock)
+            {
+                _pendingSeek = position;
+            }
         }
         
         /// <summary>
@@ -102,13 +100,13 @@ namespace ToyPlayer.Services
                     newIndex = i + 1;
                 }
                 
-                // Written while PlaybackLoop may be reading the same dictionary from a worker
-                // thread.
                 _commandIndices[slotIndex] = newIndex;
             }
         }
         
         private Dictionary<int, int> _commandIndices = new Dictionary<int, int>();
+        private readonly object _seekLock = new object();
+        private double? _pendingSeek;
 
         public async Task StartPlayback(Song song, double startPosition = 0)
         {
@@ -375,6 +373,10 @@ namespace ToyPlayer.Services
             _isPaused = false;
             // The clock resets to 0; StartPlayback supplies the real start position.
             _currentTime = 0;
+            lock (_seekLock)
+            {
+                _pendingSeek = null;
+            }
         }
 
         private void LoadCsvData(int slotIndex, string csvPath, CsvFormatType format)
@@ -455,6 +457,23 @@ namespace ToyPlayer.Services
             {
                 while (!token.IsCancellationRequested)
                 {
+                    double? seek;
+                    lock (_seekLock)
+                    {
+                        seek = _pendingSeek;
+                        _pendingSeek = null;
+                    }
+                    if (seek.HasValue)
+                    {
+                        _currentTime = seek.Value;
+                        // Without this reset the next tick would add the time elapsed before the
+                        // seek on top of the new position.
+                        _lastUpdateTime = DateTime.Now;
+
+                        // Update command indices
+                        UpdateCommandIndices(seek.Value);
+                    }
+
                     if (!_isPaused)
                     {
                         var now = DateTime.Now;

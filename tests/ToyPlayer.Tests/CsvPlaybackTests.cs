@@ -150,6 +150,23 @@ public class CsvPlaybackTests : IDisposable
     }
 
     [Fact]
+    public async Task SeekBack_WhileCommandsAreSent_ReplaysThemAll()
+    {
+        await using var harness = await StartAsync();
+        await harness.AssignAsync(0, Rotator);
+        const int lines = 1000;
+        var song = new Song { CsvPath1 = Script("burst.csv", string.Concat(Enumerable.Repeat("5,1,50\n", lines))), CsvFormat1 = CsvFormatType.A10CycloneSA_UFOSA };
+        var engine = new CsvPlaybackEngine(harness.Manager);
+
+        await engine.StartPlayback(song);
+        // The seek lands while the loop is still sending the 1000 commands at 0.5 s.
+        await harness.Received("RotateCmd", 1);
+        engine.Seek(0);
+        await harness.Received("RotateCmd", 2 * lines);
+        await engine.StopPlayback();
+    }
+
+    [Fact]
     public async Task WithoutServer_StartPlaybackStillParsesCachesAndReloadsNewerFiles()
     {
         var engine = new CsvPlaybackEngine(new ButtplugManager());
