@@ -18,12 +18,17 @@ public class RelayCommand : ICommand
     }
 
     /// <summary>
-    /// With no predicate the command is always enabled; CanExecuteChanged never fires, so the UI
-    /// never requeries the result.
+    /// With no predicate the command is always enabled. CanExecuteChanged follows
+    /// CommandManager.RequerySuggested, so the UI asks the predicate again after input and focus
+    /// changes.
     /// </summary>
     public bool CanExecute(object parameter) => _canExecute?.Invoke() ?? true;
     public void Execute(object parameter) => _execute();
-    public event EventHandler CanExecuteChanged { add { } remove { } }
+    public event EventHandler CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
 }
 
 /// <summary>
@@ -46,5 +51,9 @@ public class RelayCommand<T> : ICommand
     /// </summary>
     public bool CanExecute(object parameter) => _canExecute?.Invoke((T)parameter) ?? true;
     public void Execute(object parameter) => _execute((T)parameter);
-    public event EventHandler CanExecuteChanged { add { } remove { } }
+    public event EventHandler CanExecuteChanged
+    {
+        add => CommandManager.RequerySuggested += value;
+        remove => CommandManager.RequerySuggested -= value;
+    }
 }
