@@ -123,6 +123,8 @@ namespace ToyPlayer
                  {
                       Dispatcher.BeginInvoke(new Action(() =>
                       {
+                          // CurrentSong側の処理で既に開いていれば何もしない
+                          if (vm.IsVideoWindowOpen) return;
                           if (vm.Player != null)
                           {
                               vm.Player.Stop();
