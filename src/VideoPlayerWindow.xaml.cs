@@ -279,6 +279,8 @@ public partial class VideoPlayerWindow : Window
 
             Media media = new Media(_libVLC, song.FilePath, FromType.FromPath, Array.Empty<string>());
             _mediaPlayer.Media = media;
+            // プレーヤーが自身の参照を持つため、こちらの参照は解放する
+            media.Dispose();
             _mediaPlayer.Play();
 
             if (_csvPlaybackEngine != null)
@@ -299,7 +301,12 @@ public partial class VideoPlayerWindow : Window
                 };
                 setPositionTimer.Tick += delegate
                 {
-                    if (_mediaPlayer != null && _mediaPlayer.Length > 0)
+                    // 長さが分かる前に閉じた場合も止める
+                    if (_isClosing)
+                    {
+                        setPositionTimer.Stop();
+                    }
+                    else if (_mediaPlayer != null && _mediaPlayer.Length > 0)
                     {
                         long targetMs = (long)(startPosition * 1000.0);
                         _mediaPlayer.Time = Math.Min(targetMs, _mediaPlayer.Length);
@@ -473,8 +480,13 @@ public partial class VideoPlayerWindow : Window
         if (_mediaPlayer == null || _isClosing)
             return;
 
-        Dispatcher.Invoke(delegate
+        // Posted, not invoked: Stop on the UI thread waits for this LibVLC thread, so a blocking
+        // Invoke here would deadlock. The player may be gone by the time the update runs.
+        Dispatcher.BeginInvoke(new Action(delegate
         {
+            if (_mediaPlayer == null)
+                return;
+
             // While the user drags, playback updates must not move the slider under the mouse.
             if (!_isDraggingSlider)
             {
@@ -499,7 +511,7 @@ public partial class VideoPlayerWindow : Window
                     }
                 }
             }
-        });
+        }));
     }
 
     private void Timer_Tick(object sender, EventArgs e)
