@@ -1,6 +1,4 @@
 using System;
-using System.Buffers;
-using System.Runtime.CompilerServices;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
@@ -43,9 +41,9 @@ public partial class VideoPlayerWindow : Window
     private bool _forceClose;
     private CsvPlaybackEngine _csvPlaybackEngine;
     [DllImport("user32.dll")]
-    private static extern bool GetCursorPos(out ToyPlayer.VideoPlayerWindow.POINT lpPoint);
+    private static extern bool GetCursorPos(out POINT lpPoint);
 
-    private ToyPlayer.VideoPlayerWindow.POINT _lastMousePosition;
+    private POINT _lastMousePosition;
 
     public VideoPlayerWindow(MainViewModel viewModel, Song song)
     {
@@ -537,7 +535,7 @@ public partial class VideoPlayerWindow : Window
     /// </summary>
     private void MousePollingTimer_Tick(object sender, EventArgs e)
     {
-        if (!GetCursorPos(out ToyPlayer.VideoPlayerWindow.POINT currentPos))
+        if (!GetCursorPos(out POINT currentPos))
             return;
 
         if (currentPos.X != _lastMousePosition.X || currentPos.Y != _lastMousePosition.Y)
