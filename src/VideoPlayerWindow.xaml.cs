@@ -275,7 +275,7 @@ public partial class VideoPlayerWindow : Window
                 _viewModel.MaxPosition = 0.0;
             }
 
-            Media media = new Media(_libVLC, song.FilePath, FromType.FromPath, Array.Empty<string>());
+            Media media = new Media(_libVLC, song.FilePath, FromType.FromPath);
             _mediaPlayer.Media = media;
             // プレーヤーが自身の参照を持つため、こちらの参照は解放する
             media.Dispose();
@@ -496,7 +496,7 @@ public partial class VideoPlayerWindow : Window
                     // treat it as a user drag preview.
                     _isUpdatingSlider = true;
                     // For example, time 30000 ms of length 120000 ms puts the slider at 25.
-                    PositionSlider.Value = (double)time / (double)length * 100.0;
+                    PositionSlider.Value = (double)time / length * 100.0;
                     CurrentTimeText.Text = FormatTime(TimeSpan.FromMilliseconds(time));
                     DurationText.Text = FormatTime(TimeSpan.FromMilliseconds(length));
                     _isUpdatingSlider = false;
@@ -504,8 +504,8 @@ public partial class VideoPlayerWindow : Window
                     if (_viewModel != null && _viewModel.IsVideoWindowOpen)
                     {
                         // The view model takes seconds, while LibVLC reports milliseconds.
-                        _viewModel.CurrentPosition = (double)time / 1000.0;
-                        _viewModel.MaxPosition = (double)length / 1000.0;
+                        _viewModel.CurrentPosition = time / 1000.0;
+                        _viewModel.MaxPosition = length / 1000.0;
                     }
                 }
             }
@@ -593,9 +593,9 @@ public partial class VideoPlayerWindow : Window
 
             if (_mediaPlayer != null && _mediaPlayer.Length > 0)
             {
-                long targetTimeMs = (long)((double)_mediaPlayer.Length * ratio);
+                long targetTimeMs = (long)(_mediaPlayer.Length * ratio);
                 _mediaPlayer.Time = targetTimeMs;
-                _csvPlaybackEngine?.Seek((double)targetTimeMs / 1000.0);
+                _csvPlaybackEngine?.Seek(targetTimeMs / 1000.0);
                 slider.Value = ratio * 100.0;
             }
 
@@ -616,9 +616,9 @@ public partial class VideoPlayerWindow : Window
             {
                 // The final seek uses the value that MouseMove last set.
                 double dragRatio = PositionSlider.Value / 100.0;
-                long seekTimeMs = (long)((double)_mediaPlayer.Length * dragRatio);
+                long seekTimeMs = (long)(_mediaPlayer.Length * dragRatio);
                 _mediaPlayer.Time = seekTimeMs;
-                _csvPlaybackEngine?.Seek((double)seekTimeMs / 1000.0);
+                _csvPlaybackEngine?.Seek(seekTimeMs / 1000.0);
             }
             slider.ReleaseMouseCapture();
         }
@@ -640,9 +640,9 @@ public partial class VideoPlayerWindow : Window
 
                 if (_mediaPlayer != null && _mediaPlayer.Length > 0)
                 {
-                    long previewTimeMs = (long)((double)_mediaPlayer.Length * ratio);
+                    long previewTimeMs = (long)(_mediaPlayer.Length * ratio);
                     _mediaPlayer.Time = previewTimeMs;
-                    _csvPlaybackEngine?.Seek((double)previewTimeMs / 1000.0);
+                    _csvPlaybackEngine?.Seek(previewTimeMs / 1000.0);
                 }
             }
         }
@@ -652,7 +652,7 @@ public partial class VideoPlayerWindow : Window
     {
         if (_isDraggingSlider && !_isUpdatingSlider && _mediaPlayer != null && _mediaPlayer.Length > 0)
         {
-            double previewTimeMs = (double)_mediaPlayer.Length * (PositionSlider.Value / 100.0);
+            double previewTimeMs = _mediaPlayer.Length * (PositionSlider.Value / 100.0);
             CurrentTimeText.Text = FormatTime(TimeSpan.FromMilliseconds(previewTimeMs));
         }
     }
@@ -709,14 +709,14 @@ public partial class VideoPlayerWindow : Window
                     // below 0 or past Length.
                     long newTime = _mediaPlayer.Time - 5000;
                     _mediaPlayer.Time = Math.Max(0L, newTime);
-                    _csvPlaybackEngine?.Seek((double)Math.Max(0L, newTime) / 1000.0);
+                    _csvPlaybackEngine?.Seek(Math.Max(0L, newTime) / 1000.0);
                 }
             }
             else if (key == Key.Right && _mediaPlayer != null && _mediaPlayer.Length > 0)
             {
                 long fwdTime = _mediaPlayer.Time + 5000;
                 _mediaPlayer.Time = Math.Min(_mediaPlayer.Length, fwdTime);
-                _csvPlaybackEngine?.Seek((double)Math.Min(_mediaPlayer.Length, fwdTime) / 1000.0);
+                _csvPlaybackEngine?.Seek(Math.Min(_mediaPlayer.Length, fwdTime) / 1000.0);
             }
         }
         else
