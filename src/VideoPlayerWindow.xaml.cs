@@ -455,10 +455,10 @@ public partial class VideoPlayerWindow : Window
 
     private bool IsVideoFile(string path)
     {
-        string[] source = new string[7] { ".mp4", ".avi", ".mkv", ".mov", ".wmv", ".flv", ".webm" };
+        string[] videoExtensions = new[] { ".mp4", ".avi", ".mkv", ".mov", ".wmv", ".flv", ".webm" };
         // The match ignores case because the extension is lowered before comparing.
         string extension = Path.GetExtension(path).ToLower();
-        return source.Contains(extension);
+        return videoExtensions.Contains(extension);
     }
 
     private void MediaPlayer_EncounteredError(object sender, EventArgs e)
