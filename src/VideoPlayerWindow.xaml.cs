@@ -158,7 +158,7 @@ public partial class VideoPlayerWindow : Window
         {
             // This keeps the 130-px control panel pinned to the bottom edge. For example, a grid
             // 600 high gives an offset of 470.
-            ControlsPopup.VerticalOffset = MainGrid.ActualHeight - 130;
+            ControlsPopup.VerticalOffset = MainGrid.ActualHeight - ControlsPanel.Height;
 
             // Resetting PlacementTarget forces the popup, which is its own top-level window, to
             // recompute its screen position so it follows window moves.
