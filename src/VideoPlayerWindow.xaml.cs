@@ -121,7 +121,7 @@ public partial class VideoPlayerWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show("LibVLCの初期化に失敗しました:\n" + ex.Message + "\n\nLibVLCSharpとVideoLAN.LibVLC.Windowsがインストールされているか確認してください。", "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show("LibVLCの初期化に失敗しました:\n" + ex.Message + "\n\nLibVLCSharpとVideoLAN.LibVLC.Windowsがインストールされているか確認してください。", "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             // _forceClose is set so OnClosing does not defer. Cleanup then runs with whatever was
             // created before the failure.
             _forceClose = true;
@@ -250,7 +250,7 @@ public partial class VideoPlayerWindow : Window
         {
             if (!File.Exists(song.FilePath))
             {
-                MessageBox.Show("ファイルが見つかりません:\n" + song.FilePath, "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+                MessageBox.Show("ファイルが見つかりません:\n" + song.FilePath, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
                 CloseWindow();
                 return;
             }
@@ -318,7 +318,7 @@ public partial class VideoPlayerWindow : Window
         }
         catch (Exception ex)
         {
-            MessageBox.Show("動画の読み込みに失敗しました:\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show("動画の読み込みに失敗しました:\n" + ex.Message, "エラー", MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
@@ -468,7 +468,7 @@ public partial class VideoPlayerWindow : Window
 
         Dispatcher.Invoke(delegate
         {
-            MessageBox.Show("動画の再生中にエラーが発生しました。\nファイルが破損しているか、対応していない形式の可能性があります。", "再生エラー", MessageBoxButton.OK, MessageBoxImage.Hand);
+            MessageBox.Show("動画の再生中にエラーが発生しました。\nファイルが破損しているか、対応していない形式の可能性があります。", "再生エラー", MessageBoxButton.OK, MessageBoxImage.Error);
             CloseWindow();
         });
     }
