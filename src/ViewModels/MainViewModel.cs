@@ -606,7 +606,7 @@ namespace ToyPlayer.ViewModels
 
                 if (nextSong != null)
                 {
-                    // ビデオウィンドウが開いている場合は、ウィンドウ自体を開かず7パラメータだけ更新する
+                    // ビデオウィンドウが開いている場合は、ウィンドウ自体を開かずパラメータだけ更新する
                     if (IsVideoWindowOpen)
                     {
                         CurrentSong = nextSong;
@@ -669,7 +669,7 @@ namespace ToyPlayer.ViewModels
 
                 if (prevSong != null)
                 {
-                    // ビデオウィンドウが開いている場合は、ウィンドウ自体を開かず7パラメータだけ更新する
+                    // ビデオウィンドウが開いている場合は、ウィンドウ自体を開かずパラメータだけ更新する
                     if (IsVideoWindowOpen)
                     {
                         CurrentSong = prevSong;
@@ -680,7 +680,7 @@ namespace ToyPlayer.ViewModels
                         return;
                     }
 
-                    // 次の曲がビデオの場合はウィンドウ制御に任せるため再生をスキップ
+                    // 前の曲がビデオの場合はウィンドウ制御に任せるため再生をスキップ
                     if (IsVideoFile(prevSong.FilePath))
                     {
                         CurrentSong = prevSong;
@@ -719,7 +719,7 @@ namespace ToyPlayer.ViewModels
                 return;
             }
 
-            // 単曲ループでない場合は次の曲面へ
+            // 単曲ループでない場合は次の曲へ
             ObservableCollection<Song>? songsToPlay = null;
             if (IsAlbumDetailVisible && SelectedAlbum != null)
                 songsToPlay = SelectedAlbum.Songs;
@@ -952,11 +952,11 @@ namespace ToyPlayer.ViewModels
             if (sourceAlbum.Songs.Count == 0)
             {
                 Albums.Remove(sourceAlbum);
-                BackToList(); // ソース要アルバムを見ていたなら戻る
+                BackToList(); // 元のアルバムを見ていたなら戻る
             }
             
             UpdateAllSongsList();
-            IsSongSettingsPanelOpen = false; // 設定画面は一度閉じるなど
+            IsSongSettingsPanelOpen = false; // 設定画面は一度閉じる
             SaveData();
         }
 
